@@ -134,7 +134,7 @@ namespace DorreRia.Backuplib
             {
                 var blob = container.GetBlockBlobReference(root + file.Name);
                 progress.Log("Uploading : " + blob.Name);
-                blob.UploadFromFile(file.FullName, FileMode.Open);
+                blob.UploadFromFile(file.FullName);
             }
 
             var dirs = sourcedir.GetDirectories();
@@ -195,7 +195,7 @@ namespace DorreRia.Backuplib
             {
                 var blob = container.GetBlockBlobReference(root + file.Name);
                 progress.Log("Uploading : "+ container.Name +"/"+blob.Name);
-                blob.UploadFromFile(file.FullName, FileMode.Open);
+                blob.UploadFromFile(file.FullName);
             }
 
             var dirs = sourcedir.GetDirectories();
@@ -227,7 +227,7 @@ namespace DorreRia.Backuplib
                 var dest = filenum + file.Name.Substring(x);
                 var blob = container.GetBlockBlobReference(dest);
                 progress.Log("Uploading : " + container.Name+"/"+blob.Name);
-                blob.UploadFromFile(file.FullName, FileMode.Open);
+                blob.UploadFromFile(file.FullName);
             }
             
             var dirs = dir.GetDirectories();
