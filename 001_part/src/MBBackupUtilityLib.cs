@@ -38,7 +38,7 @@ namespace DorreRia.Backuplib
                 progress.SetStatusText("Initializing backup");
                 Initialize();
                 progress.SetStatusText("Creating backup of database");
-                BackupDatabase(tempfolder + "\\backup.bacpac");
+                BackupDatabase(Path.Combine(tempfolder, "backup.bacpac"));
                 progress.IncProgress();
                 if (StorageBackup != null)
                 {
@@ -91,8 +91,8 @@ namespace DorreRia.Backuplib
                 UnZipIt(sourcefile);
                 progress.IncProgress();
                 progress.SetStatusText("Restoring database");
-                RestoreDatabase(tempfolder + "\\backup.bacpac");
-                File.Delete(tempfolder + "\\backup.bacpac");
+                RestoreDatabase(Path.Combine(tempfolder, "backup.bacpac"));
+                File.Delete(Path.Combine(tempfolder, "backup.bacpac"));
                 progress.IncProgress();
                 if (StorageBackup != null)
                 {
@@ -124,14 +124,13 @@ namespace DorreRia.Backuplib
         protected void Initialize()
         {
             tempfolder = Path.GetTempPath();
-            tempfolder = tempfolder.TrimEnd('\\') + "\\_mbbackup_";
+            tempfolder = Path.Combine(tempfolder, "_mbbackup_");
             Directory.CreateDirectory(tempfolder);            
         }
 
         protected String GetProcessDir()
         {
-            var filename = Process.GetCurrentProcess().Modules[0].FileName;
-            return filename.Substring(0, filename.LastIndexOf('\\'));
+            return AppDomain.CurrentDomain.BaseDirectory;
         }
 
         protected void BackupDatabase(String dest)
@@ -141,7 +140,7 @@ namespace DorreRia.Backuplib
             var args = String.Format("/a:Export /scs:{0} /tf:{1}",
                 QuoteArgument(DBConnectionString), QuoteArgument(dest));
 
-            var ret = ShellExecuteWait(dacpath + "\\sqlpackage\\sqlpackage.exe", args);
+            var ret = ShellExecuteWait(Path.Combine(dacpath, "sqlpackage", "sqlpackage.exe"), args);
 
             if (ret != 0)
                 throw new Exception("Failed making database backup");
@@ -159,7 +158,7 @@ namespace DorreRia.Backuplib
             var args = String.Format("/a:Import /tcs:{0} /sf:{1}",
                 QuoteArgument(DBConnectionString), QuoteArgument(source));
 
-            var ret = ShellExecuteWait(dacpath + "\\sqlpackage\\sqlpackage.exe", args);
+            var ret = ShellExecuteWait(Path.Combine(dacpath, "sqlpackage", "sqlpackage.exe"), args);
 
             if (ret != 0)
                 throw new Exception("Failed restoring database backup");
@@ -203,7 +202,7 @@ namespace DorreRia.Backuplib
                 if (schema.Rows.Count > 0)
                 {
                     // first drop the constraints
-                    SqlExecutor.SqlExecutor.ExecuteSQLFile(conn, modulepath + "\\sql\\dropallconstraints.sql");
+                    SqlExecutor.SqlExecutor.ExecuteSQLFile(conn, Path.Combine(modulepath, "sql", "dropallconstraints.sql"));
                     // now drop the tables
                     foreach (DataRow rw in schema.Rows)
                     {
@@ -234,10 +233,10 @@ namespace DorreRia.Backuplib
             var zro = new ReadOptions { StatusMessageWriter = Console.Out };
             using (ZipFile zip = ZipFile.Read(sourcefile, zro))
             {
-                var basepath = Path.GetFullPath(tempfolder).TrimEnd('\\') + "\\";
+                var basepath = Path.GetFullPath(tempfolder).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
                 foreach (ZipEntry entry in zip)
                 {
-                    var target = Path.GetFullPath(Path.Combine(basepath, entry.FileName.Replace('/', '\\')));
+                    var target = Path.GetFullPath(Path.Combine(basepath, entry.FileName.Replace('/', Path.DirectorySeparatorChar)));
                     if (!target.StartsWith(basepath, StringComparison.OrdinalIgnoreCase))
                         throw new Exception("Invalid entry in backup: " + entry.FileName);
                 }

@@ -41,7 +41,7 @@ namespace DorreRia.Backuplib
             var containerlist = client.ListContainers();
             foreach (var container in containerlist)
             {
-                BackupContainer(container, destinationfolder + "\\" + container.Name);
+                BackupContainer(container, destinationfolder + Path.DirectorySeparatorChar + container.Name);
             }
         }
 
@@ -100,7 +100,7 @@ namespace DorreRia.Backuplib
                 var cloudblob = blob as CloudBlockBlob;
                 if (cloudblob != null)
                 {
-                    var dest =  destfolder + "\\" + cloudblob.Name;
+                    var dest =  destfolder + Path.DirectorySeparatorChar + cloudblob.Name;
                     progress.Log("Downloading: "+container.Name +"/" + cloudblob.Name);
                     BackupBlob(cloudblob, dest);
                 }
@@ -109,8 +109,8 @@ namespace DorreRia.Backuplib
 
         protected void BackupBlob(CloudBlockBlob blob, String dest)
         {
-            dest = dest.Replace('/', '\\');
-            var folder = dest.Substring(0, dest.LastIndexOf('\\'));
+            dest = dest.Replace('/', Path.DirectorySeparatorChar);
+            var folder = dest.Substring(0, dest.LastIndexOf(Path.DirectorySeparatorChar));
             MakeDirectory(folder);
             blob.DownloadToFile(dest, FileMode.Create);
         }
@@ -148,20 +148,20 @@ namespace DorreRia.Backuplib
         {
             // note attachments
             var cont = CreateContainer(client, FolderName_NotesAttachments);
-            RestoreLocalFolderWithFileIds(cont, sourcefolder + "\\"+LocalStorageBackup.FolderName_NotesAttachments);
+            RestoreLocalFolderWithFileIds(cont, sourcefolder + Path.DirectorySeparatorChar + LocalStorageBackup.FolderName_NotesAttachments);
             // task attachments
             cont = CreateContainer(client, FolderName_TaskAttachments);
-            RestoreLocalFolderWithFileIds(cont, sourcefolder + "\\" + LocalStorageBackup.FolderName_TaskAttachments);
+            RestoreLocalFolderWithFileIds(cont, sourcefolder + Path.DirectorySeparatorChar + LocalStorageBackup.FolderName_TaskAttachments);
             // topic attachments
             cont = CreateContainer(client, FolderName_TopicAttachments);
-            RestoreLocalFolderWithFileIds(cont, sourcefolder + "\\" + LocalStorageBackup.FolderName_TopicAttachments);
+            RestoreLocalFolderWithFileIds(cont, sourcefolder + Path.DirectorySeparatorChar + LocalStorageBackup.FolderName_TopicAttachments);
             // company attachments
             cont = CreateContainer(client, FolderName_Company);
-            RestoreLocalFolderWithFileIds(cont, sourcefolder + "\\" + LocalStorageBackup.FolderName_Company);
+            RestoreLocalFolderWithFileIds(cont, sourcefolder + Path.DirectorySeparatorChar + LocalStorageBackup.FolderName_Company);
             // users
-            RestoreLocalFolderWithId(client, sourcefolder + "\\" + LocalStorageBackup.FolderName_Users, FolderName_Users);
+            RestoreLocalFolderWithId(client, sourcefolder + Path.DirectorySeparatorChar + LocalStorageBackup.FolderName_Users, FolderName_Users);
             // meetings
-            RestoreLocalFolderWithId(client, sourcefolder + "\\" + LocalStorageBackup.FolderName_Meetings, FolderName_Meetings);
+            RestoreLocalFolderWithId(client, sourcefolder + Path.DirectorySeparatorChar + LocalStorageBackup.FolderName_Meetings, FolderName_Meetings);
         }
 
         protected void RestoreLocalFolderWithId(CloudBlobClient client, String sourcefolder, String destfoldername)
@@ -201,7 +201,7 @@ namespace DorreRia.Backuplib
             var dirs = sourcedir.GetDirectories();
             foreach (var dir in dirs)
             {
-                RestoreLocalFolder(container, sourcefolder + "\\" + dir.Name, root + dir.Name + "/");
+                RestoreLocalFolder(container, sourcefolder + Path.DirectorySeparatorChar + dir.Name, root + dir.Name + "/");
             }   
         }
 
@@ -233,7 +233,7 @@ namespace DorreRia.Backuplib
             var dirs = dir.GetDirectories();
             foreach (var d in dirs)
             {
-                RestoreLocalFolderWithFileIds(container, sourcefolder + "\\" + d.Name);
+                RestoreLocalFolderWithFileIds(container, sourcefolder + Path.DirectorySeparatorChar + d.Name);
             }  
         }
 
@@ -241,7 +241,7 @@ namespace DorreRia.Backuplib
         {
             if (Directory.Exists(dir))
                 return;
-            var parent = dir.Substring(0, dir.LastIndexOf('\\'));
+            var parent = dir.Substring(0, dir.LastIndexOf(Path.DirectorySeparatorChar));
             MakeDirectory(parent);
             Directory.CreateDirectory(dir);
         }
@@ -273,15 +273,15 @@ namespace DorreRia.Backuplib
 
         static public bool IsAzureZip(String sourcefolder)
         {
-            if (Directory.Exists(sourcefolder + "\\" + AzureStorageBackup.FolderName_NotesAttachments))
+            if (Directory.Exists(sourcefolder + Path.DirectorySeparatorChar + AzureStorageBackup.FolderName_NotesAttachments))
                 return true;
-            if (Directory.Exists(sourcefolder + "\\" + AzureStorageBackup.FolderName_TopicAttachments))
+            if (Directory.Exists(sourcefolder + Path.DirectorySeparatorChar + AzureStorageBackup.FolderName_TopicAttachments))
                 return true;
-            if (Directory.Exists(sourcefolder + "\\" + AzureStorageBackup.FolderName_TaskAttachments))
+            if (Directory.Exists(sourcefolder + Path.DirectorySeparatorChar + AzureStorageBackup.FolderName_TaskAttachments))
                 return true;
-            if (Directory.Exists(sourcefolder + "\\" + FolderName_Users))
+            if (Directory.Exists(sourcefolder + Path.DirectorySeparatorChar + FolderName_Users))
                 return false;
-            if (Directory.Exists(sourcefolder + "\\" + FolderName_Meetings))
+            if (Directory.Exists(sourcefolder + Path.DirectorySeparatorChar + FolderName_Meetings))
                 return false;
             return false;
         }
@@ -310,14 +310,14 @@ namespace DorreRia.Backuplib
             var dirs = dir.GetDirectories();
             foreach (var d in dirs)
             {
-                CopyDir(d.FullName, dest + "\\" + d.Name);
+                CopyDir(d.FullName, dest + Path.DirectorySeparatorChar + d.Name);
             }
 
             var files = dir.GetFiles();
             foreach (var file in files)
             {
                 progress.Log("Copying file: " + file.FullName);
-                File.Copy(file.FullName, dest+"\\"+file.Name);
+                File.Copy(file.FullName, dest + Path.DirectorySeparatorChar + file.Name);
             }
         }
 
@@ -329,21 +329,21 @@ namespace DorreRia.Backuplib
             }
 
             // copy attachments
-            RestoreAzureFolderWithIds(source + "\\" + AzureStorageBackup.FolderName_NotesAttachments,
-                dest + "\\" + LocalStorageBackup.FolderName_NotesAttachments);
-            RestoreAzureFolderWithIds(source + "\\" + AzureStorageBackup.FolderName_TaskAttachments,
-                dest + "\\" + LocalStorageBackup.FolderName_TaskAttachments);
-            RestoreAzureFolderWithIds(source + "\\" + AzureStorageBackup.FolderName_TopicAttachments,
-                dest + "\\" + LocalStorageBackup.FolderName_TopicAttachments);
+            RestoreAzureFolderWithIds(source + Path.DirectorySeparatorChar + AzureStorageBackup.FolderName_NotesAttachments,
+                dest + Path.DirectorySeparatorChar + LocalStorageBackup.FolderName_NotesAttachments);
+            RestoreAzureFolderWithIds(source + Path.DirectorySeparatorChar + AzureStorageBackup.FolderName_TaskAttachments,
+                dest + Path.DirectorySeparatorChar + LocalStorageBackup.FolderName_TaskAttachments);
+            RestoreAzureFolderWithIds(source + Path.DirectorySeparatorChar + AzureStorageBackup.FolderName_TopicAttachments,
+                dest + Path.DirectorySeparatorChar + LocalStorageBackup.FolderName_TopicAttachments);
             // copy company
-            var d = source + "\\" + AzureStorageBackup.FolderName_Company;
+            var d = source + Path.DirectorySeparatorChar + AzureStorageBackup.FolderName_Company;
             if (Directory.Exists(d))
             {
-                CopyDir(d, dest + "\\" + LocalStorageBackup.FolderName_Company);
+                CopyDir(d, dest + Path.DirectorySeparatorChar + LocalStorageBackup.FolderName_Company);
             }
 
             // Users
-            var str = dest + "\\" + LocalStorageBackup.FolderName_Users;
+            var str = dest + Path.DirectorySeparatorChar + LocalStorageBackup.FolderName_Users;
             if (!Directory.Exists(str))
             {
                 Directory.CreateDirectory(str);
@@ -354,12 +354,12 @@ namespace DorreRia.Backuplib
             {
                 // extract id from folder name
                 var id = Int32.Parse(dircopy.Name.Substring(AzureStorageBackup.FolderName_Users.Length));
-                var dcopy = str + "\\" + id;
+                var dcopy = str + Path.DirectorySeparatorChar + id;
                 CopyDir(dircopy.FullName, dcopy);
             }
 
             // Meetings
-            str = dest + "\\" + LocalStorageBackup.FolderName_Meetings;
+            str = dest + Path.DirectorySeparatorChar + LocalStorageBackup.FolderName_Meetings;
             if (!Directory.Exists(str))
             {
                 Directory.CreateDirectory(str);
@@ -368,7 +368,7 @@ namespace DorreRia.Backuplib
             {
                 // extract id from folder name
                 var id = Int32.Parse(dircopy.Name.Substring(AzureStorageBackup.FolderName_Meetings.Length));
-                var dcopy = str + "\\" + id;  
+                var dcopy = str + Path.DirectorySeparatorChar + id;  
                 CopyDir(dircopy.FullName, dcopy);
             }
         }
@@ -389,12 +389,12 @@ namespace DorreRia.Backuplib
                 progress.Log("Copying file: " + file.FullName);
                 var num = int.Parse(file.Name.Substring(0, file.Name.Length - 4));
                 var folder = (int)Math.Floor((double)num / (double)this.filesPerFolder);
-                var newdest = dest + "\\" + folder;
+                var newdest = dest + Path.DirectorySeparatorChar + folder;
                 if (!Directory.Exists(newdest))
                 {
                     Directory.CreateDirectory(newdest);
                 }
-                File.Copy(file.FullName, newdest + "\\" + num + ".bin" );
+                File.Copy(file.FullName, newdest + Path.DirectorySeparatorChar + num + ".bin" );
             }
         }
     }
