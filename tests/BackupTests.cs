@@ -3,6 +3,9 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using Ionic.Zip;
+using Microsoft.WindowsAzure.Storage;
+using Microsoft.WindowsAzure.Storage.Auth;
+using Microsoft.WindowsAzure.Storage.Blob;
 using Xunit;
 
 // Runs the library's example as built (its folder holds sql/ and sqlpackage/) against the stand-ins.
@@ -85,5 +88,51 @@ public class BackupTests
         Assert.NotEqual(0, Example("backup", webconfig, zip, Storage("storage")));
         Assert.False(File.Exists(zip));
         Assert.NotEqual(0, Example("restore", StandIn.WebConfigPath, webconfig, Storage("storage")));
+    }
+
+    readonly CloudBlobClient azure = new CloudStorageAccount(new StorageCredentials(StandIn.Azurite("ACCOUNT"), StandIn.Azurite("KEY")), true).CreateCloudBlobClient();
+
+    int AzureExample(string action, string zip) => Example(action, StandIn.WebConfigPath, zip, "azure", StandIn.Azurite("ACCOUNT"), StandIn.Azurite("KEY"));
+
+    string[] Blobs() => azure.ListContainers().SelectMany(c => c.ListBlobs(null, true).Cast<CloudBlockBlob>().Select(b => c.Name + "/" + b.Name))
+        .OrderBy(b => b, StringComparer.Ordinal).ToArray();
+
+    void Upload(string container, string blob)
+    {
+        var reference = azure.GetContainerReference(container);
+        reference.CreateIfNotExists();
+        reference.GetBlockBlobReference(blob).UploadText(container + "/" + blob);
+    }
+
+    [Fact]
+    public void AzureBackupThenRestoreBringsBackContainers()
+    {
+        foreach (var container in azure.ListContainers())
+            container.Delete();
+        Upload("company", "logos/big/a.png");
+        Upload("note-attachments", "5.bin");
+        Upload("note-attachments", "6.bin");
+        var zip = Path.Combine(work, "azure.zip");
+        Assert.Equal(0, AzureExample("backup", zip));
+
+        azure.GetContainerReference("note-attachments").GetBlockBlobReference("6.bin").Delete();
+        Upload("user7", "pic.png");
+        Assert.Equal(0, AzureExample("restore", zip));
+
+        Assert.Equal(new[] { "company/logos/big/a.png", "note-attachments/5.bin", "note-attachments/6.bin" }, Blobs());
+        Assert.Equal("company/logos/big/a.png", azure.GetContainerReference("company").GetBlockBlobReference("logos/big/a.png").DownloadText());
+    }
+
+    [Fact]
+    public void LocalLayoutBackupIsConvertedIntoAzure()
+    {
+        var local = Storage("local", "NoteAttachments/0/5.bin", "NoteAttachments/1/100001.bin", "NoteAttachments/0/notes.txt",
+            "TaskAttachments/0/7.pdf", "TopicAttachments/0/8.bin", "Company/3.png", "Users/12/pic.png", "Meetings/3/sub/agenda.txt");
+        var zip = Path.Combine(work, "local.zip");
+        Assert.Equal(0, Example("backup", StandIn.WebConfigPath, zip, local));
+        Upload("user99", "old.png");
+        Assert.Equal(0, AzureExample("restore", zip));
+        Assert.Equal(new[] { "company/3.png", "meeting3/sub/agenda.txt", "note-attachments/100001.bin", "note-attachments/5.bin",
+            "task-attachments/7.pdf", "topic-attachments/8.bin", "user12/pic.png" }, Blobs());
     }
 }

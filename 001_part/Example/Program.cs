@@ -1,5 +1,6 @@
 // The backup library's example: the caller's part, with progress written to the console.
 //   Example backup|restore <web.config> <zip> <storage folder>
+//   Example backup|restore <web.config> <zip> azure <account> <key>
 //   Example sql <web.config> <script>
 using System;
 using System.Data.SqlClient;
@@ -22,7 +23,7 @@ namespace DorreRia.Backuplib.Example
         {
             if (args.Length < 3)
             {
-                Console.Error.WriteLine("usage: Example backup|restore <web.config> <zip> <storage folder>\n       Example sql <web.config> <script>");
+                Console.Error.WriteLine("usage: Example backup|restore <web.config> <zip> <storage folder>\n       Example backup|restore <web.config> <zip> azure <account> <key>\n       Example sql <web.config> <script>");
                 return 2;
             }
             var connectionString = new WebConfig(args[1]).GetDBConnectionString();
@@ -37,7 +38,9 @@ namespace DorreRia.Backuplib.Example
             }
             var progress = new ConsoleProgress();
             var backup = new Backup { DBConnectionString = connectionString };
-            if (args.Length > 3)
+            if (args.Length > 5 && args[3] == "azure")
+                backup.StorageBackup = new AzureStorageBackup(args[4], args[5], progress);
+            else if (args.Length > 3)
                 backup.StorageBackup = new LocalStorageBackup(args[3], progress);
             var ok = args[0] == "restore" ? backup.DoRestore(args[2], progress) : backup.DoBackup(args[2], progress);
             return ok ? 0 : 1;
