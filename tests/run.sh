@@ -7,7 +7,7 @@ dpkg -s $PKGS >/dev/null 2>&1 || { apt-get update; DEBIAN_FRONTEND=noninteractiv
 dotnet build Backend.slnx
 data=$(mktemp -d)
 dotnet stubs/SqlServer/bin/Debug/net10.0/SqlServer.dll 1433 "$data" &
-bash stubs/azurite/start.sh
 trap 'kill %1; rm -rf "$data"; bash stubs/azurite/start.sh stop' EXIT
+bash stubs/azurite/start.sh
 for i in {1..100}; do (echo > /dev/tcp/127.0.0.1/1433) 2>/dev/null && break; sleep 0.2; done
 xvfb-run -a dotnet test Backend.slnx --no-build
