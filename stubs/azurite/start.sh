@@ -14,17 +14,20 @@ if [ "$1" = stop ]; then
     exit 0
 fi
 [ -x node_modules/.bin/azurite-blob ] || npm install --no-audit --no-fund
-if [ ! -f run/cert.pem ]; then
+CERTS=/etc/ssl/azurite-stand-in # made once a machine: Mono would take an earlier certificate of the same name
+if [ ! -f $CERTS/cert.pem ]; then
+    mkdir -p $CERTS
     openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=$HOST" -addext "subjectAltName=DNS:$HOST" \
-        -keyout run/key.pem -out run/cert.pem
-    for old in ~/.config/.mono/certs/Trust/*.cer; do # Mono would take an earlier certificate of the same name
+        -keyout $CERTS/key.pem -out $CERTS/cert.pem
+    rm -f ~/.config/.mono/new-certs/Trust/$(openssl x509 -in $CERTS/cert.pem -noout -subject_hash).0
+    for old in ~/.config/.mono/certs/Trust/*.cer; do
         openssl x509 -inform der -in "$old" -noout -subject 2>/dev/null | grep -q "CN = $HOST\$" && rm "$old"
     done
 fi
-cert-sync --user run/cert.pem > /dev/null
+cert-sync --user $CERTS/cert.pem > /dev/null
 grep -q " $HOST\$" /etc/hosts || echo "127.0.0.1 $HOST" >> /etc/hosts
 AZURITE_ACCOUNTS="$ACCOUNT:$KEY" node_modules/.bin/azurite-blob --blobHost 127.0.0.1 --blobPort 443 \
-    --cert run/cert.pem --key run/key.pem --loose --location run/data > run/azurite.log 2>&1 &
+    --cert $CERTS/cert.pem --key $CERTS/key.pem --loose --location run/data > run/azurite.log 2>&1 &
 echo $! > run/pid
 for i in {1..100}; do (echo > /dev/tcp/127.0.0.1/443) 2>/dev/null && exit 0; sleep 0.2; done
 cat run/azurite.log
