@@ -95,7 +95,8 @@ class Session(NetworkStream stream, string dataDir)
                 Run(w, Encoding.Unicode.GetString(msg, headers, msg.Length - headers), new());
                 break;
             case 0x03: // RPC
-                Rpc(w, msg);
+                try { Rpc(w, msg); }
+                catch (NotSupportedException e) { Message(w, 0xAA, 16, e.Message); Done(w, 2, 0, 0); }
                 break;
             case 0x06: // attention
                 Done(w, 0x20, 0, 0);
