@@ -98,9 +98,6 @@ class Session(NetworkStream stream, string dataDir)
                 try { Rpc(w, msg); }
                 catch (NotSupportedException e) { Message(w, 0xAA, 16, e.Message); Done(w, 2, 0, 0); }
                 break;
-            case 0x06: // attention
-                Done(w, 0x20, 0, 0);
-                break;
             default:
                 Message(w, 0xAA, 16, $"Message type 0x{type:X2} is not supported by the SQL Server stand-in");
                 Done(w, 2, 0, 0);
@@ -143,8 +140,6 @@ class Session(NetworkStream stream, string dataDir)
                 pos += 2 + size;
                 return size == 0 ? DBNull.Value : size == 8 ? BitConverter.ToInt64(msg, pos - 8) : size == 4 ? BitConverter.ToInt32(msg, pos - 4) : size == 2 ? BitConverter.ToInt16(msg, pos - 2) : msg[pos - 1];
             case 0xE7: // NVARCHAR
-            case 0xA7: // VARCHAR
-                var encoding = type == 0xE7 ? Encoding.Unicode : Encoding.Latin1;
                 bool plp = BitConverter.ToUInt16(msg, pos) == 0xFFFF;
                 pos += 7;
                 if (!plp)
@@ -153,14 +148,14 @@ class Session(NetworkStream stream, string dataDir)
                     pos += 2;
                     if (length == 0xFFFF) return DBNull.Value;
                     pos += length;
-                    return encoding.GetString(msg, pos - length, length);
+                    return Encoding.Unicode.GetString(msg, pos - length, length);
                 }
                 if (BitConverter.ToUInt64(msg, pos) == ulong.MaxValue) { pos += 8; return DBNull.Value; }
                 var text = new MemoryStream();
                 for (pos += 8; BitConverter.ToInt32(msg, pos) > 0; pos += 4 + BitConverter.ToInt32(msg, pos))
                     text.Write(msg, pos + 4, BitConverter.ToInt32(msg, pos));
                 pos += 4;
-                return encoding.GetString(text.ToArray());
+                return Encoding.Unicode.GetString(text.ToArray());
             default:
                 throw new NotSupportedException($"Parameter type 0x{type:X2} is not supported by the SQL Server stand-in");
         }
