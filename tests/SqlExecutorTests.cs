@@ -18,7 +18,7 @@ public class SqlExecutorTests : IDisposable
         StandIn.Seed();
         Assert.Equal("2", StandIn.Scalar("select count(*) from user_account"));
         Assert.Equal("5", StandIn.Scalar("select count(*) from settings"));
-        Executor.ExecuteSQL(conn, "insert into t (id, name) values (1, 'a');\ninsert into t (id, name)\n  values (2, 'b')\ngo\ninsert into t (id, name) values (3, 'c');");
+        Executor.ExecuteSQL(conn, "insert into t (id, name) values (1, 'a');\ninsert into t (id, name)\n  values (2, 'b')\ngo\ninsert into t (id, name) values (3, 'c')");
         Assert.Equal("3", StandIn.Scalar("select count(*) from t"));
         Assert.Equal(1, Executor.ExecuteSqlCmd(conn, "update t set name = 'z' where id = 2"));
     }

@@ -175,6 +175,25 @@ namespace SqlExecutor
                         if (currentLine.Length > 0)
                             currentSQL += "\n" + currentLine;
                     }
+
+                    // the last statement may have neither go nor ';' after it
+                    currentSQL = currentSQL.TrimStart();
+                    if (currentSQL.ToLower().StartsWith("go"))
+                    {
+                        currentSQL = currentSQL.Substring(2);
+                    }
+                    currentSQL = currentSQL.Trim();
+                    if (currentSQL.Length > 0)
+                    {
+                        try
+                        {
+                            ExecuteSqlCmd(connection, currentSQL);
+                        }
+                        catch (Exception e)
+                        {
+                            throw new SqlException("SQL error (line " + lineNumber + "): " + e.Message + "\nSQL: " + currentSQL);
+                        }
+                    }
                 }
             }
             catch (FileNotFoundException e)
