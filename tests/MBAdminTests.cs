@@ -91,6 +91,10 @@ public class MBAdminTests : IDisposable
         Assert.StartsWith("admin@company.example is now enabled", Assert.Single(shown));
         Assert.Equal("admin@company.example|0", StandIn.Scalar("select email || '|' || userstatus from user_account where id = 1"));
         Assert.Equal("ann@company.example", StandIn.Scalar("select email from user_account where id = 2"));
+
+        StandIn.Scalar("delete from user_account where id = 1");
+        Field<Button>("EnableAdmin").PerformClick();
+        Assert.StartsWith("Error: ", shown[1]);
     }
 
     [Fact]

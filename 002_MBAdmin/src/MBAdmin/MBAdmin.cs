@@ -83,7 +83,8 @@ namespace MBAdmin
                     using (SqlCommand cmd = new SqlCommand("UPDATE user_account SET email='admin@company.example', userstatus=0, " +
                         "password='543bbae739791c2e99af40ab70f8f020c5c957974ad3a6e4d42aa9c45dbe6563'  WHERE id=1", con))
                     {
-                        cmd.ExecuteNonQuery();
+                        if (cmd.ExecuteNonQuery() == 0)
+                            throw new Exception("the admin account (user_account id 1) was not found");
                     }
                     MessageBox.Show("admin@company.example is now enabled, and has default password \"admin\"");
                 }
