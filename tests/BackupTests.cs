@@ -52,13 +52,13 @@ public class BackupTests
         Assert.Equal(new[] { "Company/logo.png", "NoteAttachments/0/5.bin", "Users/2/pic.png", "backup.bacpac" },
             ZipFile.Read(zip).Entries.Where(e => !e.IsDirectory).Select(e => e.FileName).OrderBy(f => f, StringComparer.Ordinal));
 
-        StandIn.Scalar("update user_account set email = 'changed' where id = 2; create table added (x int);");
+        StandIn.Scalar("update user_account set email = 'changed' where id = 2; create table added (x int); create view v as select * from notes;");
         File.Delete(Path.Combine(storage, "Users/2/pic.png"));
         Assert.Equal(0, Example("restore", StandIn.WebConfigPath, zip, storage));
 
         Assert.Equal("ann@company.example", StandIn.Scalar("select email from user_account where id = 2"));
         Assert.Equal("First note", StandIn.Scalar("select body from notes where user_id = 2"));
-        Assert.Equal("0", StandIn.Scalar("select count(*) from sqlite_master where name = 'added'"));
+        Assert.Equal("0", StandIn.Scalar("select count(*) from sqlite_master where name in ('added', 'v')"));
         Assert.Equal(new[] { "Company/logo.png", "NoteAttachments/0/5.bin", "Users/2/pic.png" }, Files(storage));
     }
 
@@ -127,12 +127,12 @@ public class BackupTests
     public void LocalLayoutBackupIsConvertedIntoAzure()
     {
         var local = Storage("local", "NoteAttachments/0/5.bin", "NoteAttachments/1/100001.bin", "NoteAttachments/0/notes.txt",
-            "TaskAttachments/0/7.pdf", "TopicAttachments/0/8.bin", "Company/3.png", "Users/12/pic.png", "Meetings/3/sub/agenda.txt");
+            "TaskAttachments/0/7.pdf", "Company/logos/a.png", "Users/12/pic.png", "Meetings/3/sub/agenda.txt");
         var zip = Path.Combine(work, "local.zip");
         Assert.Equal(0, Example("backup", StandIn.WebConfigPath, zip, local));
         Upload("user99", "old.png");
         Assert.Equal(0, AzureExample("restore", zip));
-        Assert.Equal(new[] { "company/3.png", "meeting3/sub/agenda.txt", "note-attachments/100001.bin", "note-attachments/5.bin",
-            "task-attachments/7.pdf", "topic-attachments/8.bin", "user12/pic.png" }, Blobs());
+        Assert.Equal(new[] { "company/logos/a.png", "meeting3/sub/agenda.txt", "note-attachments/100001.bin", "note-attachments/5.bin",
+            "task-attachments/7.pdf", "user12/pic.png" }, Blobs());
     }
 }

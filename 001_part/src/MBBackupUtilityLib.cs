@@ -207,7 +207,9 @@ namespace DorreRia.Backuplib
                     foreach (DataRow rw in schema.Rows)
                     {
                         var name = (String)rw["TABLE_NAME"];
-                        var sqlCmd = String.Format("DROP TABLE [{0}]", name.Replace("]", "]]"));
+                        var schemaname = (String)rw["TABLE_SCHEMA"];
+                        var sqlCmd = String.Format("DROP {0} [{1}].[{2}]", (String)rw["TABLE_TYPE"] == "VIEW" ? "VIEW" : "TABLE",
+                            schemaname.Replace("]", "]]"), name.Replace("]", "]]"));
                         SqlExecutor.SqlExecutor.ExecuteSqlCmd(conn, sqlCmd);
                     }
                 }

@@ -157,7 +157,7 @@ namespace DorreRia.Backuplib
             RestoreLocalFolderWithFileIds(cont, sourcefolder + Path.DirectorySeparatorChar + LocalStorageBackup.FolderName_TopicAttachments);
             // company attachments
             cont = CreateContainer(client, FolderName_Company);
-            RestoreLocalFolderWithFileIds(cont, sourcefolder + Path.DirectorySeparatorChar + LocalStorageBackup.FolderName_Company);
+            RestoreLocalFolder(cont, sourcefolder + Path.DirectorySeparatorChar + LocalStorageBackup.FolderName_Company);
             // users
             RestoreLocalFolderWithId(client, sourcefolder + Path.DirectorySeparatorChar + LocalStorageBackup.FolderName_Users, FolderName_Users);
             // meetings
@@ -187,6 +187,8 @@ namespace DorreRia.Backuplib
 
         protected void RestoreLocalFolder(CloudBlobContainer container, String sourcefolder, String root = "")
         {
+            if (!Directory.Exists(sourcefolder))
+                return;
             var sourcedir = new DirectoryInfo(sourcefolder);
 
             // handle files
@@ -207,6 +209,8 @@ namespace DorreRia.Backuplib
 
         protected void RestoreLocalFolderWithFileIds(CloudBlobContainer container, String sourcefolder)
         {
+            if (!Directory.Exists(sourcefolder))
+                return;
             var dir = new DirectoryInfo(sourcefolder);
             var files = dir.GetFiles();
             foreach (var file in files)

@@ -170,8 +170,8 @@ class Session(NetworkStream stream, string dataDir)
             return;
         }
         sql = Regex.Replace(sql, @"^\s*set\s+identity_insert\s+\S+\s+(on|off)\s*;?", "", RegexOptions.IgnoreCase | RegexOptions.Multiline);
-        sql = Regex.Replace(sql, @"INFORMATION_SCHEMA\.TABLES", $"(SELECT '{dbName.Replace("'", "''")}' AS TABLE_CATALOG, 'dbo' AS TABLE_SCHEMA, name AS TABLE_NAME, " +
-            "'BASE TABLE' AS TABLE_TYPE FROM sqlite_master WHERE type = 'table' AND name NOT LIKE 'sqlite_%')", RegexOptions.IgnoreCase);
+        sql = Regex.Replace(sql, @"INFORMATION_SCHEMA\.TABLES", $"(SELECT '{dbName.Replace("'", "''")}' AS TABLE_CATALOG, 'main' AS TABLE_SCHEMA, name AS TABLE_NAME, " +
+            "CASE type WHEN 'view' THEN 'VIEW' ELSE 'BASE TABLE' END AS TABLE_TYPE FROM sqlite_master WHERE type IN ('table', 'view') AND name NOT LIKE 'sqlite_%')", RegexOptions.IgnoreCase);
         if (sql.Trim().Length == 0)
         {
             Done(w, 0, 0, 0);
