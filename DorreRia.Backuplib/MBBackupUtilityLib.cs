@@ -280,17 +280,15 @@ namespace DorreRia.Backuplib
             process.Start();
             process.BeginOutputReadLine();
             process.BeginErrorReadLine();
-            var exitcode = -1;
             process.WaitForExit();
-            exitcode = process.ExitCode;
+            var exitcode = process.ExitCode;
             process.Close();
             return exitcode;
         }
 
         void ShellOutputDataReceived(object sender, DataReceivedEventArgs e)
         {
-            var txt = e.Data;
-            progress.Log(txt);
+            progress.Log(e.Data);
         }
     }
 }

@@ -4,6 +4,7 @@ using Microsoft.WindowsAzure.Storage.Auth;
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
 
 namespace DorreRia.Backuplib
 {
@@ -82,7 +83,7 @@ namespace DorreRia.Backuplib
                 }
                 catch (StorageException e)
                 {
-                    if (e.RequestInformation.HttpStatusCode != 409)
+                    if (e.RequestInformation.HttpStatusCode != (int)HttpStatusCode.Conflict)
                         throw;
                 }
                 if (DateTime.UtcNow.Ticks > timeout.Ticks)
@@ -215,12 +216,12 @@ namespace DorreRia.Backuplib
             var files = dir.GetFiles();
             foreach (var file in files)
             {
-                var x = file.Name.IndexOf('.');
+                var dot = file.Name.IndexOf('.');
                 int filenum   ;
                 try
                 {
                     // files are 'fileid'.ext
-                    filenum = Int32.Parse(file.Name.Substring(0, x));
+                    filenum = Int32.Parse(file.Name.Substring(0, dot));
                 }
                 catch
                 {
@@ -228,7 +229,7 @@ namespace DorreRia.Backuplib
                     continue;
                 }
                 // now the new filename is fileid.ext
-                var dest = filenum + file.Name.Substring(x);
+                var dest = filenum + file.Name.Substring(dot);
                 var blob = container.GetBlockBlobReference(dest);
                 progress.Log("Uploading : " + container.Name+"/"+blob.Name);
                 blob.UploadFromFile(file.FullName);
@@ -347,10 +348,10 @@ namespace DorreRia.Backuplib
             }
 
             // Users
-            var str = dest + Path.DirectorySeparatorChar + LocalStorageBackup.FolderName_Users;
-            if (!Directory.Exists(str))
+            var subfolder = dest + Path.DirectorySeparatorChar + LocalStorageBackup.FolderName_Users;
+            if (!Directory.Exists(subfolder))
             {
-                Directory.CreateDirectory(str);
+                Directory.CreateDirectory(subfolder);
             }
             var dir = new DirectoryInfo(source);
             var dirs = dir.GetDirectories(AzureStorageBackup.FolderName_Users+"*");
@@ -358,21 +359,21 @@ namespace DorreRia.Backuplib
             {
                 // extract id from folder name
                 var id = Int32.Parse(dircopy.Name.Substring(AzureStorageBackup.FolderName_Users.Length));
-                var dcopy = str + Path.DirectorySeparatorChar + id;
+                var dcopy = subfolder + Path.DirectorySeparatorChar + id;
                 CopyDir(dircopy.FullName, dcopy);
             }
 
             // Meetings
-            str = dest + Path.DirectorySeparatorChar + LocalStorageBackup.FolderName_Meetings;
-            if (!Directory.Exists(str))
+            subfolder = dest + Path.DirectorySeparatorChar + LocalStorageBackup.FolderName_Meetings;
+            if (!Directory.Exists(subfolder))
             {
-                Directory.CreateDirectory(str);
+                Directory.CreateDirectory(subfolder);
             }
             foreach (var dircopy in dir.GetDirectories(AzureStorageBackup.FolderName_Meetings + "*"))
             {
                 // extract id from folder name
                 var id = Int32.Parse(dircopy.Name.Substring(AzureStorageBackup.FolderName_Meetings.Length));
-                var dcopy = str + Path.DirectorySeparatorChar + id;  
+                var dcopy = subfolder + Path.DirectorySeparatorChar + id;  
                 CopyDir(dircopy.FullName, dcopy);
             }
         }
@@ -392,7 +393,7 @@ namespace DorreRia.Backuplib
                 }
                 progress.Log("Copying file: " + file.FullName);
                 var num = int.Parse(file.Name.Substring(0, file.Name.Length - 4));
-                var folder = (int)Math.Floor((double)num / (double)this.filesPerFolder);
+                var folder = (int)Math.Floor((double)num / this.filesPerFolder);
                 var newdest = dest + Path.DirectorySeparatorChar + folder;
                 if (!Directory.Exists(newdest))
                 {
