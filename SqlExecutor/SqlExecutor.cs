@@ -8,8 +8,7 @@ namespace SqlExecutor
     {
         public static int ExecuteSqlCmd(SqlConnection connection, String sql)
         {
-            SqlCommand comm = new SqlCommand(String.Empty, connection) { CommandText = sql };
-            return comm.ExecuteNonQuery();
+            return new SqlCommand(sql, connection).ExecuteNonQuery();
         }
 
         public static Boolean ExecuteSQL(SqlConnection connection, String sql)
